@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using SDRSharp.Common;
-using SDRSharp.PanView;
 using SDRSharp.Radio;
 
 namespace SDRSharp.OneSeg

@@ -22,6 +22,8 @@ namespace SDRSharp.OneSeg
             }
         }
 
+        internal int Decode(float[] soft, int count, int rate, int phase) => throw new System.NotImplementedException();
+
         internal static int Parity(int v)
         {
             v ^= v >> 4;
