@@ -43,6 +43,31 @@ namespace SDRSharp.OneSeg.Tests
             Assert.Equal(8, decoder.CorrectedBytes);
         }
 
+        // The test transmitter shares these tables with the decoder, so they are held to the standard here.
+        [Fact]
+        public void TablesAreTheStandards()
+        {
+            Assert.Equal(14_238_976L, Tables.FrequencyPermutation.Select((cell, i) => (long)cell * (i + 1)).Sum());
+            Assert.Equal(384, Tables.FrequencyPermutation.Distinct().Count());
+            Assert.Equal("110100001001001001011011", string.Concat(Tables.PilotSign.Take(24).Select(sign => sign < 0 ? '1' : '0')));
+            Assert.Equal(new[] { 7, 89, 101, 131, 206, 209, 226, 244, 286, 349, 377, 407 }, Enumerable.Range(0, 432).Where(k => Tables.IsControl[k]));
+            Assert.Equal(new[] { 101, 131, 286, 349 }, Tables.Tmcc);
+            Assert.Equal(new[] { 82, 77, 76, 71, 67, 66, 56, 52, 48, 40, 36, 34, 24, 22, 18, 10, 4, 0 }, Tables.TmccPolynomial);
+            // Puncturing as X/Y patterns per input bit: 1/2, 2/3, 3/4, 5/6, 7/8.
+            string[][] patterns = { new[] { "1", "1" }, new[] { "10", "11" }, new[] { "101", "110" }, new[] { "10101", "11010" }, new[] { "1000101", "1111010" } };
+            for (var rate = 0; rate < 5; rate++)
+            {
+                var sent = Enumerable.Range(0, 2 * patterns[rate][0].Length).Where(output => patterns[rate][output & 1][output / 2] == '1');
+                Assert.Equal(sent, Tables.Puncture[rate]);
+                // 384 cells of 2 bits in 204 symbols carry this many 204-byte packets.
+                Assert.Equal(384 * 204 * 2 * patterns[rate][0].Length / sent.Count() / 1632, TransportDecoder.PacketsPerFrame[rate]);
+            }
+            Assert.Equal(0x1d, ReedSolomon.Mul(0x80, 2));
+            var random = new byte[6];
+            TransportDecoder.MakeRandomizer(random);
+            Assert.Equal(new byte[] { 0x03, 0xf6, 0x08, 0x34, 0x30, 0xb8 }, random);
+        }
+
         [Fact]
         public void ViterbiDecodesFromEveryPuncturePhase()
         {
