@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using SDRSharp.Radio;
 
 namespace SDRSharp.OneSeg
@@ -31,7 +30,7 @@ namespace SDRSharp.OneSeg
         readonly double[] _folded = new double[640];
         readonly UnsafeBuffer _fftBuffer = UnsafeBuffer.Create(FftSize, sizeof(Complex));
 
-        internal unsafe bool Demodulate(Complex[] input)
+        internal bool Demodulate(Complex[] input)
         {
             Symbols = 0;
             CpScore = 0;
@@ -77,7 +76,7 @@ namespace SDRSharp.OneSeg
             var phi = Math.Atan2(ai, ar) / FftSize;
             CarrierOffsetHz = phi * Rate / (2 * Math.PI);
 
-            var fft = (Complex*)(void*)_fftBuffer;
+            var fft = (Complex*)_fftBuffer;
             // Exact coarse phase, applied as an ordinary carrier shift.
             var cos = Math.Cos(-phi); var sin = Math.Sin(-phi);
             var start = p + Guard - 4;

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using SDRSharp.Common;
@@ -206,13 +205,12 @@ namespace SDRSharp.OneSeg
                         _output.Reset();
                         var rate = SampleRate;
                         var host = Interlocked.CompareExchange(ref _offset, 0, 0);
-                        var centerTransfer = 507936.50793650793;
                         // Source rates from 480 kHz to 2.5 MHz are handled by the radio
                         // resampler; the OFDM grid remains the exact 507936.5 Hz rate.
                         if (rate >= 480_000 && rate <= 2_500_000 && Math.Abs(host) + 220_000 < rate / 2)
                         {
                             var ppm = Interlocked.CompareExchange(ref _ppm, 0, 0);
-                            resampler = new IQResampler(rate * (1 + ppm * 0.000001), centerTransfer, 128, 0.45);
+                            resampler = new IQResampler(rate * (1 + ppm * 0.000001), Ofdm.Rate, 128, 0.45);
                             var phase = -2 * Math.PI * host / rate;
                             mixCos = Math.Cos(phase); mixSin = Math.Sin(phase);
                         }
@@ -262,9 +260,8 @@ namespace SDRSharp.OneSeg
                         }
                         Publish(state, (System.Diagnostics.Stopwatch.GetTimestamp() - started) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
                         // Hop half a window: keep the newer half and collect the next one.
-                        const int refreshHop = Ofdm.HopSize;
-                        Array.Copy(_window, refreshHop, _window, 0, Ofdm.WindowSize - refreshHop);
-                        available = Ofdm.WindowSize - refreshHop;
+                        Array.Copy(_window, Ofdm.HopSize, _window, 0, Ofdm.WindowSize - Ofdm.HopSize);
+                        available = Ofdm.WindowSize - Ofdm.HopSize;
                     }
                 }
             }

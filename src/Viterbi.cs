@@ -1,6 +1,3 @@
-using System.Numerics;
-using System.Runtime.CompilerServices;
-
 namespace SDRSharp.OneSeg
 {
     // Convolutional inner code, generators G1=171 and G2=133 octal, decoded with Viterbi.

@@ -37,7 +37,6 @@ namespace SDRSharp.Radio
         }
 
         public static implicit operator void*(UnsafeBuffer buffer) => (void*)buffer._memory;
-        public static implicit operator Complex*(UnsafeBuffer buffer) => (Complex*)buffer._memory;
 
         public void Dispose()
         {
