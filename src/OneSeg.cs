@@ -10,13 +10,13 @@ namespace SDRSharp.OneSeg
 
     sealed partial class TransportDecoder
     {
-        readonly byte[] _tmcc = new byte[1489];
-        readonly Complex[] _frequency = new Complex[384 * 1489], _time = new Complex[384 * 1489];
-        readonly float[] _soft = new float[2 * 384 * 1489];
-        readonly Viterbi _viterbi = new Viterbi(2 * 384 * 1489);
-        readonly byte[] _packed = new byte[2 * 384 * 1489 / 8], _bytes = new byte[2 * 384 * 1489 / 8], _deinterleaved = new byte[2 * 384 * 1489 / 8];
+        readonly byte[] _tmcc = new byte[Ofdm.MaxSymbols];
+        readonly Complex[] _frequency = new Complex[384 * Ofdm.MaxSymbols], _time = new Complex[384 * Ofdm.MaxSymbols];
+        readonly float[] _soft = new float[2 * 384 * Ofdm.MaxSymbols];
+        readonly Viterbi _viterbi = new Viterbi(2 * 384 * Ofdm.MaxSymbols);
+        readonly byte[] _packed = new byte[2 * 384 * Ofdm.MaxSymbols / 8], _bytes = new byte[2 * 384 * Ofdm.MaxSymbols / 8], _deinterleaved = new byte[2 * 384 * Ofdm.MaxSymbols / 8];
         readonly byte[] _random = new byte[84 * 204];
-        internal readonly byte[] Output = new byte[2 * 384 * 1489 / 8];
+        internal readonly byte[] Output = new byte[2 * 384 * Ofdm.MaxSymbols / 8];
         int _lastPhase = -1, _lastRate = -1;
         internal int RateIndex, Depth, Modulation, Segments, OutputCount, BadPackets, CorrectedBytes;
         internal bool Partial;
@@ -52,8 +52,8 @@ namespace SDRSharp.OneSeg
             }
             for (int start = 1; start + 204 <= symbols; start++)
             {
-                // The two accepted 16-bit words are bitwise complements (0x35EE and 0xCA11).
-                if (Field(_tmcc, start + 1, 16) is not 13806 and not 51729) continue;
+                // The two accepted 16-bit words are bitwise complements.
+                if (Field(_tmcc, start + 1, 16) is not 0x35EE and not 0xCA11) continue;
                 Span<byte> frame = _tmcc.AsSpan(start, 204);
                 if (!ValidTmcc(frame)) continue;
                 Modulation = Field(frame, 28, 3);
