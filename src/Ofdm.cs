@@ -25,8 +25,8 @@ namespace SDRSharp.OneSeg
 
         internal readonly Complex[] Carriers = new Complex[MaxSymbols * 432];
         readonly Complex[] _spectra = new Complex[MaxSymbols * FftSize];
-        readonly double[] _pr = new double[WindowSize + 1], _pi = new double[WindowSize + 1],
-            _e1 = new double[WindowSize + 1], _e2 = new double[WindowSize + 1];
+        readonly double[] _correlationReal = new double[WindowSize + 1], _correlationImag = new double[WindowSize + 1],
+            _energy = new double[WindowSize + 1], _delayedEnergy = new double[WindowSize + 1];
         readonly double[] _folded = new double[640];
         readonly UnsafeBuffer _fftBuffer = UnsafeBuffer.Create(FftSize, sizeof(Complex));
 
@@ -37,14 +37,14 @@ namespace SDRSharp.OneSeg
             PilotScore = 0;
             Mer = 0;
             var pairs = WindowSize - FftSize;
-            _pr[0] = _pi[0] = _e1[0] = _e2[0] = 0;
+            _correlationReal[0] = _correlationImag[0] = _energy[0] = _delayedEnergy[0] = 0;
             double ar = 0, ai = 0, e1 = 0, e2 = 0;
             for (var i = 0; i < pairs; i++)
             {
                 var a = input[i]; var b = input[i + FftSize];
                 ar += a.Real * b.Real + a.Imag * b.Imag; ai += a.Real * b.Imag - a.Imag * b.Real;
                 e1 += a.Real * a.Real + a.Imag * a.Imag; e2 += b.Real * b.Real + b.Imag * b.Imag;
-                _pr[i + 1] = ar; _pi[i + 1] = ai; _e1[i + 1] = e1; _e2[i + 1] = e2;
+                _correlationReal[i + 1] = ar; _correlationImag[i + 1] = ai; _energy[i + 1] = e1; _delayedEnergy[i + 1] = e2;
             }
             // Fold the normalised guard correlation over each candidate symbol length,
             // guard 128 down to 16 samples, and keep the strongest phase.
@@ -56,9 +56,9 @@ namespace SDRSharp.OneSeg
                 Array.Clear(_folded, 0, length);
                 for (int i = 0, offset = 0; i < blocks * length; i++)
                 {
-                    var re = _pr[i + cp] - _pr[i];
-                    var im = _pi[i + cp] - _pi[i];
-                    var score = Math.Sqrt((re * re + im * im) / Math.Max(1e-30, (_e1[i + cp] - _e1[i]) * (_e2[i + cp] - _e2[i]))) / blocks;
+                    var re = _correlationReal[i + cp] - _correlationReal[i];
+                    var im = _correlationImag[i + cp] - _correlationImag[i];
+                    var score = Math.Sqrt((re * re + im * im) / Math.Max(1e-30, (_energy[i + cp] - _energy[i]) * (_delayedEnergy[i + cp] - _delayedEnergy[i]))) / blocks;
                     _folded[offset] += score;
                     if (++offset == length) offset = 0;
                 }
@@ -72,7 +72,7 @@ namespace SDRSharp.OneSeg
 
             // Carrier offset from the phase of the guard correlation at the found timing.
             ar = ai = 0;
-            for (var i = p; i + Guard <= pairs; i += FftSize + Guard) { ar += _pr[i + Guard] - _pr[i]; ai += _pi[i + Guard] - _pi[i]; }
+            for (var i = p; i + Guard <= pairs; i += FftSize + Guard) { ar += _correlationReal[i + Guard] - _correlationReal[i]; ai += _correlationImag[i + Guard] - _correlationImag[i]; }
             var phi = Math.Atan2(ai, ar) / FftSize;
             CarrierOffsetHz = phi * Rate / (2 * Math.PI);
 

@@ -186,7 +186,7 @@ namespace SDRSharp.OneSeg
             {
                 var seenEpoch = -1;
                 int available = 0;
-                double mixCos = 1, mixSin = 0, rotation = 1, error = 0;
+                double mixCos = 1, mixSin = 0, rotCos = 1, rotSin = 0;
                 while (!_stop)
                 {
                     var currentEpoch = Volatile.Read(ref _epoch);
@@ -198,20 +198,20 @@ namespace SDRSharp.OneSeg
                         for (var i = 0; i < SlotCount && _ring.Acquire(false) != null; i++) _ring.Release();
                         seenEpoch = currentEpoch;
                         available = 0;
-                        rotation = 1;
-                        error = 0;
+                        rotCos = 1;
+                        rotSin = 0;
                         resampler?.Dispose(); resampler = null;
                         _decoder.Reset();
                         _output.Reset();
                         var rate = SampleRate;
-                        var host = Interlocked.CompareExchange(ref _offset, 0, 0);
+                        var tuningOffset = Interlocked.CompareExchange(ref _offset, 0, 0);
                         // Source rates from 480 kHz to 2.5 MHz are handled by the radio
                         // resampler; the OFDM grid remains the exact 507936.5 Hz rate.
-                        if (rate >= 480_000 && rate <= 2_500_000 && Math.Abs(host) + 220_000 < rate / 2)
+                        if (rate >= 480_000 && rate <= 2_500_000 && Math.Abs(tuningOffset) + 220_000 < rate / 2)
                         {
                             var ppm = Interlocked.CompareExchange(ref _ppm, 0, 0);
                             resampler = new IQResampler(rate * (1 + ppm * 0.000001), Ofdm.Rate, 128, 0.45);
-                            var phase = -2 * Math.PI * host / rate;
+                            var phase = -2 * Math.PI * tuningOffset / rate;
                             mixCos = Math.Cos(phase); mixSin = Math.Sin(phase);
                         }
                         Publish(DecodeState.Collecting, 0);
@@ -226,16 +226,16 @@ namespace SDRSharp.OneSeg
                         for (var i = 0; i < BlockLength; i++)
                         {
                             var re = block[i].Real; var im = block[i].Imag;
-                            block[i].Real = (float)(re * rotation - im * error);
-                            block[i].Imag = (float)(re * error + im * rotation);
-                            var next = rotation * mixCos - error * mixSin;
-                            error = error * mixCos + rotation * mixSin;
-                            rotation = next;
+                            block[i].Real = (float)(re * rotCos - im * rotSin);
+                            block[i].Imag = (float)(re * rotSin + im * rotCos);
+                            var next = rotCos * mixCos - rotSin * mixSin;
+                            rotSin = rotSin * mixCos + rotCos * mixSin;
+                            rotCos = next;
                         }
                         // Renormalise the NCO phasor once per block so its
                         // magnitude does not drift.
-                        var scale = 1 / Math.Sqrt(rotation * rotation + error * error);
-                        rotation *= scale; error *= scale;
+                        var scale = 1 / Math.Sqrt(rotCos * rotCos + rotSin * rotSin);
+                        rotCos *= scale; rotSin *= scale;
                         produced = resampler.Process(block, (Complex*)_resampled, BlockLength);
                     }
                     finally { _ring.Release(); }

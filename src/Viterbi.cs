@@ -3,8 +3,8 @@ namespace SDRSharp.OneSeg
     // Convolutional inner code, generators G1=171 and G2=133 octal, decoded with Viterbi.
     sealed class Viterbi
     {
-        readonly float[] _a = new float[128];
-        readonly float[] _b = new float[128];
+        readonly float[] _signX = new float[128];
+        readonly float[] _signY = new float[128];
         readonly byte[] _decisions;
         internal readonly byte[] Bits;
 
@@ -14,8 +14,8 @@ namespace SDRSharp.OneSeg
             _decisions = new byte[maxSteps * 8];
             for (var state = 0; state < 128; state++)
             {
-                _a[state] = 1 - 2 * Parity(state & 0b1001111);
-                _b[state] = 1 - 2 * Parity(state & 0b1101101);
+                _signX[state] = 1 - 2 * Parity(state & 0b1001111);
+                _signY[state] = 1 - 2 * Parity(state & 0b1101101);
             }
         }
 
@@ -30,7 +30,7 @@ namespace SDRSharp.OneSeg
             // Integer metrics let add-compare-select run without jumps: -1 in negate flips the
             // sign of X or Y for state 2j.
             int* metrics = stackalloc int[64], next = stackalloc int[64], negate = stackalloc int[64];
-            for (int j = 0; j < 32; j++) { negate[2 * j] = _a[2 * j] < 0 ? -1 : 0; negate[2 * j + 1] = _b[2 * j] < 0 ? -1 : 0; }
+            for (int j = 0; j < 32; j++) { negate[2 * j] = _signX[2 * j] < 0 ? -1 : 0; negate[2 * j + 1] = _signY[2 * j] < 0 ? -1 : 0; }
             fixed (byte* decisions = _decisions)
                 for (int position = first & ~1, i = 0; i < count; position = (position + 2) % period, steps++)
                 {
