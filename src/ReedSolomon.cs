@@ -58,15 +58,17 @@ namespace SDRSharp.OneSeg
                 length = n + 1 - length; saved.CopyTo(previous); lastDiscrepancy = discrepancy; shift = 0;
             }
             if (length > 8) return -1;
+            // Forney with first root α^0: the value is Ω(x)/(x·Λ'(x)) where Ω = SΛ mod x^16.
+            Span<byte> omega = stackalloc byte[8];
+            for (int i = 0; i < length; i++) for (int k = 0; k <= i; k++) omega[i] ^= Mul(syndrome[i - k], locator[k]);
             for (int degree = 0; degree < 204; degree++)
             {
                 // Byte 203-degree is wrong when α^-degree is a root of the locator.
-                int inverse = (255 - degree) % 255, sum = 0, odd = 0, omega = 0;
+                int inverse = (255 - degree) % 255, sum = 0, odd = 0, value = 0;
                 for (int i = 0; i <= length; i++) { int term = Mul(locator[i], Exp[inverse * i % 255]); sum ^= term; odd ^= term * (i & 1); }
                 if (sum != 0) continue;
-                // Forney with first root α^0: the value is Ω(x)/(x·Λ'(x)) where Ω = SΛ mod x^16.
-                for (int i = 0; i < length; i++) { int coefficient = 0; for (int k = 0; k <= i; k++) coefficient ^= Mul(syndrome[i - k], locator[k]); omega ^= Mul(coefficient, Exp[inverse * i % 255]); }
-                positions[found] = 203 - degree; values[found++] = Div(omega, odd);
+                for (int i = 0; i < length; i++) value ^= Mul(omega[i], Exp[inverse * i % 255]);
+                positions[found] = 203 - degree; values[found++] = Div(value, odd);
             }
             if (found != length) return -1;
             for (int i = 0; i < found; i++) data[positions[i]] ^= values[i];
